@@ -1,0 +1,5 @@
+namespace Lorvidex.Updates {
+internal static class UpdateReleaseChannel {
+    internal static UpdateServiceConfiguration Configuration() { return UpdateServiceConfiguration.Disabled(); }
+}
+}

@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Cache;
+using System.Security.Principal;
+using System.Threading;
+
+namespace UpdateTransportSpike
+{
+    public sealed class UpdateResponse : IDisposable
+    {
+        public readonly int Status;
+
+        public readonly Uri EffectiveUri;
+
+        public readonly long ContentLength;
+
+        public readonly string ContentEncoding;
+
+        public readonly string ContentType;
+
+        public readonly Stream Body;
+
+        private readonly Action dispose;
+
+        public UpdateResponse(int status, Uri uri, long length, string encoding, string type, Stream body, Action finish = null)
+        {
+            Status = status; EffectiveUri = uri; ContentLength = length;
+            ContentEncoding = encoding; ContentType = type; Body = body; dispose = finish;
+        }
+
+        public void Dispose()
+        {
+            try { if (Body != null) Body.Dispose(); }
+            finally { if (dispose != null) dispose(); }
+        }
+    }
+
+    /// <summary>HTTPS/1.1, no redirects, proxy, cookies, cache, authentication, or incoming decompression.</summary>
+    public sealed class HttpsTransport : IUpdateTransport
+    {
+        internal static int OpenCallCount;
+
+        public static void EnsureModernRuntime()
+        {
+            bool strongCrypto, systemTls;
+            bool strongSet = AppContext.TryGetSwitch("Switch.System.Net.DontEnableSchUseStrongCrypto", out strongCrypto);
+            bool tlsSet = AppContext.TryGetSwitch("Switch.System.Net.DontEnableSystemDefaultTlsVersions", out systemTls);
+            ValidateRuntimePolicy(AppDomain.CurrentDomain.SetupInformation.TargetFrameworkName, strongSet && !strongCrypto, tlsSet && !systemTls, ServicePointManager.SecurityProtocol, ServicePointManager.ServerCertificateValidationCallback != null);
+        }
+
+        internal static void ValidateRuntimePolicy(string target, bool strongCrypto, bool systemDefaultTls, SecurityProtocolType protocols, bool certificateOverride)
+        {
+            if (target != ".NETFramework,Version=v4.8" || !strongCrypto || !systemDefaultTls) throw new Rejected("modern_tls_runtime_not_configured");
+            if (protocols != SecurityProtocolType.SystemDefault) throw new Rejected("tls_protocol_override_rejected");
+            if (certificateOverride) throw new Rejected("certificate_validation_override_rejected");
+        }
+
+        public static HttpWebRequest CreateRequestForInspection(UpdateRequest input)
+        {
+            EnsureModernRuntime();
+            Rules.Endpoint(input.Endpoint.AbsoluteUri); Rules.Version(input.InstalledVersion);
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(input.Endpoint);
+            req.Method = "GET"; req.Accept = input.Accept; req.Headers["X-Lorvidex-Version"] = input.InstalledVersion;
+            req.AllowAutoRedirect = false; req.AutomaticDecompression = DecompressionMethods.None;
+            req.CookieContainer = null; req.Credentials = null; req.UseDefaultCredentials = false; req.PreAuthenticate = false; req.Proxy = null;
+            req.KeepAlive = false; req.AuthenticationLevel = System.Net.Security.AuthenticationLevel.None;
+            req.ImpersonationLevel = TokenImpersonationLevel.Anonymous;
+            req.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
+            req.Timeout = 15000; req.ReadWriteTimeout = 15000;
+            return req;
+        }
+
+        private sealed class RequestState
+        {
+            public HttpWebRequest request;
+            public CancellationTokenRegistration registration;
+            public HttpWebResponse response;
+
+            public void Abort() { request.Abort(); }
+
+            public void CloseResponse() { if (response != null) response.Close(); }
+        }
+
+        /// <summary>Stream close performs network I/O, while the token unregistration waits for native callbacks.
+        /// Keep those steps independent regardless of which one faults.</summary>
+        internal static void ReleaseResponse(Action close, Action unregister)
+        {
+            try { close(); }
+            finally { unregister(); }
+        }
+    }
+}
