@@ -89,15 +89,3 @@ namespace Lorvidex {
   }
  }
 }
-namespace Lorvidex.HandoffSpike {
- internal static class Paths { internal static string LocalDirectory(string value){
-   if(string.IsNullOrWhiteSpace(value)||value.Length<4||!char.IsLetter(value[0])||value[0]>127||value[1]!=':'||(value[2]!='\\'&&value[2]!='/'))throw new InvalidDataException("local_absolute_directory_required");
-   string path=value.Replace('/','\\'); for(int i=2;i<path.Length;i++)if(path[i]==':'||path[i]<' '||"\"<>|?*".IndexOf(path[i])>=0)throw new InvalidDataException("invalid_directory_character");
-   string root=path.Substring(3).TrimEnd('\\'); foreach(string raw in root.Split('\\')){if(raw.Length==0||raw=="."||raw==".."||raw.EndsWith(".",StringComparison.Ordinal)||raw.EndsWith(" ",StringComparison.Ordinal))throw new InvalidDataException("ambiguous_directory");string stem=raw.Split('.')[0],upper=stem.TrimEnd(' ').ToUpperInvariant();if(new[]{"NUL","CON","PRN","AUX","CLOCK$","CONIN$","CONOUT$"}.Contains(upper)||((upper.StartsWith("COM",StringComparison.Ordinal)||upper.StartsWith("LPT",StringComparison.Ordinal))&&upper.Length==4&&"123456789¹²³".IndexOf(upper[3])>=0))throw new InvalidDataException("reserved_directory");}
-   return Path.GetFullPath(path); }
-  internal static void LocalExistingAncestors(string path){path=LocalDirectory(path);var drive=new DriveInfo(Path.GetPathRoot(path)).DriveType;if(drive!=DriveType.Fixed&&drive!=DriveType.Removable&&drive!=DriveType.Ram)throw new InvalidDataException("nonlocal_journal");
-   var parts=new List<string>();for(string current=path;!string.IsNullOrEmpty(current);current=Path.GetDirectoryName(current))parts.Add(current);parts.Reverse();
-   foreach(string part in parts){FileAttributes attributes;try{attributes=File.GetAttributes(part);}catch(FileNotFoundException){break;}catch(DirectoryNotFoundException){break;}if((attributes&FileAttributes.ReparsePoint)!=0||(attributes&FileAttributes.Directory)==0)throw new InvalidDataException("linked_or_invalid_journal");}
-  }
- }
-}

@@ -25,7 +25,7 @@ public sealed class NativeControlChannel:IDisposable {
    if(PeerPid(p,server)!=expected.Pid)throw new InvalidDataException("Unexpected control peer PID");
    w=NativeProcessWitness.Bind(expected);
    using(NativeProcessWitness self=NativeProcessWitness.Capture(Process.GetCurrentProcess().Id)){if(w.Identity.OwnerSid!=self.Identity.OwnerSid||w.Identity.Session!=self.Identity.Session)throw new InvalidDataException("Cross-account or cross-session control refused");}
-   if(w.Observe()!=NativeWitnessResult.Exact||PeerPid(p,server)!=expected.Pid)throw new InvalidDataException("Control peer changed during authentication");
+   if(w.Observe()!=ProcessState.Running||PeerPid(p,server)!=expected.Pid)throw new InvalidDataException("Control peer changed during authentication");
    NativeControlChannel channel=new NativeControlChannel(p,server,w,job,digest);w=null;return channel;
   }finally{if(w!=null)w.Dispose();}
  }
@@ -38,7 +38,7 @@ public sealed class NativeControlChannel:IDisposable {
    int code=Marshal.GetLastWin32Error();h.Dispose();if(code!=2&&code!=231)throw new Win32Exception(code,"Private pipe connection refused");await Task.Delay((int)Math.Min(20,Math.Max(1,timeout-clock.ElapsedMilliseconds)),cancellation).ConfigureAwait(false);
   }
  }
- void CheckPeer(){if(Volatile.Read(ref closed)!=0)throw new ObjectDisposedException(GetType().Name);if(peer.Observe()!=NativeWitnessResult.Exact||PeerPid(pipe,server)!=peer.Identity.Pid)throw new InvalidDataException("Control peer no longer authenticated");}
+ void CheckPeer(){if(Volatile.Read(ref closed)!=0)throw new ObjectDisposedException(GetType().Name);if(peer.Observe()!=ProcessState.Running||PeerPid(pipe,server)!=peer.Identity.Pid)throw new InvalidDataException("Control peer no longer authenticated");}
  static void ValidateKind(ControlKind kind,string receipt){if(!Enum.IsDefined(typeof(ControlKind),kind)||(receipt!="-"&&!Hex(receipt,64))||(kind==ControlKind.Committed&&receipt=="-"))throw new InvalidDataException("Invalid control frame");}
  public async Task SendAsync(ControlKind kind,string receipt,int timeout,CancellationToken cancellation){
   ValidateAnchor(peer.Identity,job,digest,timeout);ValidateKind(kind,receipt);

@@ -82,7 +82,7 @@ namespace Lorvidex.UpdateHelper
                         || witness.Identity.Session != parent.Identity.Session)
                     { throw new InvalidDataException("Started helper image/account/session differs"); }
                 }
-                if (witness.Observe() != Lorvidex.HandoffSpike.NativeProcessOutcome.Active) { throw new InvalidDataException("Started helper already exited before authentication"); }
+                if (witness.Observe() != Lorvidex.HandoffSpike.ProcessState.Running) { throw new InvalidDataException("Started helper already exited before authentication"); }
             }
             catch (Exception ex)
             {

@@ -91,7 +91,7 @@ namespace Lorvidex.UpdateOwner {
         private void ParentMustBeCurrent() {
             if (request != null) request.AssertUnchanged();
             using (NativeProcessWitness current = NativeProcessWitness.Capture(Process.GetCurrentProcess().Id))
-                if (!current.Identity.Matches(Parent) || current.Observe() != WaitResult.Timeout)
+                if (!current.Identity.Matches(Parent) || current.Observe() != ProcessState.Running)
                 throw new InvalidDataException("Only the same live parent can own this handoff");
         }
 

@@ -36,6 +36,25 @@ namespace UpdateTransportSpike
         }
     }
 
+    public sealed class UpdateRequest
+    {
+        public readonly Uri Endpoint;
+
+        public readonly string InstalledVersion;
+
+        public readonly string Accept;
+
+        public UpdateRequest(Uri endpoint, string installedVersion, string accept)
+        {
+            Endpoint = endpoint; InstalledVersion = installedVersion; Accept = accept;
+        }
+    }
+
+    public interface IUpdateTransport
+    {
+        UpdateResponse Open(UpdateRequest request, CancellationToken cancellation);
+    }
+
     /// <summary>HTTPS/1.1, no redirects, proxy, cookies, cache, authentication, or incoming decompression.</summary>
     public sealed class HttpsTransport : IUpdateTransport
     {

@@ -76,6 +76,10 @@ namespace Lorvidex.HandoffSpike
             }
         }
     }
+    public sealed class Receipt { public int Schema = 1; public int Sequence; public string JobId, RequestDigest, State, Reason, PreviousDigest;
+        public int? InstallerExit; }
+    public sealed class InstallerResult { public readonly InstallerState State; public readonly int? ExitCode;
+        public InstallerResult(InstallerState state,int? exit=null){State=state;ExitCode=exit;} }
     public sealed class InstallerAdmission
     {
         public readonly string JobId;

@@ -50,6 +50,21 @@ namespace Lorvidex.UpdatePrototype
         }
     }
 
+    public sealed class DownloadedUpdate
+    {
+        public readonly string Id;
+        public readonly string CandidatePath;
+        public readonly string StageDirectory;
+        public readonly UpdateMetadata Metadata;
+        public DownloadedUpdate(string id, string path, string stage, UpdateMetadata metadata)
+        {
+            Id = id;
+            CandidatePath = path;
+            StageDirectory = stage;
+            Metadata = metadata;
+        }
+    }
+
     public sealed class TrustedHandoff
     {
         public readonly string Id;
