@@ -17,6 +17,9 @@ namespace Lorvidex {
   const int MaximumJsonBytes=131072;
   readonly string folder,file,lockFile;
   readonly JavaScriptSerializer codec=new JavaScriptSerializer{MaxJsonLength=131072,RecursionLimit=8};
+  /// <summary>The store before it is set up: it reads as empty and refuses changes.</summary>
+  internal static readonly ReadingPlacePreferences Empty=new ReadingPlacePreferences();
+  ReadingPlacePreferences(){}
   internal ReadingPlacePreferences(string directory){
    if(string.IsNullOrWhiteSpace(directory)||!Path.IsPathRooted(directory)||directory.StartsWith(@"\\")||directory.Contains("://"))throw new IOException("Choose local reading-place storage.");
    folder=Path.GetFullPath(directory);file=Path.Combine(folder,"places.json");lockFile=Path.Combine(folder,"places.lock");
@@ -24,6 +27,7 @@ namespace Lorvidex {
   }
   static FileAttributes? Attributes(string path){try{return File.GetAttributes(path);}catch(FileNotFoundException){return null;}catch(DirectoryNotFoundException){return null;}}
   void ValidateLocation(){
+   if(folder==null)throw new IOException("Reading places are not available.");
    if(new DriveInfo(Path.GetPathRoot(folder)).DriveType==DriveType.Network)throw new IOException("Reading places need local storage.");
    var parts=new List<string>();
    for(string current=folder;!string.IsNullOrEmpty(current);current=Path.GetDirectoryName(current))parts.Add(current);
@@ -52,6 +56,7 @@ namespace Lorvidex {
    Validate(place);return place;
   }
   internal ReadingPlace[] Read(){
+   if(folder==null)return new ReadingPlace[0];
    ValidateLocation();
    if(!File.Exists(file))return new ReadingPlace[0];
    using(var input=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read|FileShare.Delete)){

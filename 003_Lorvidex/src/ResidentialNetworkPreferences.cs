@@ -14,7 +14,7 @@ using System.Windows;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using Lorvidex.UpdatePrototype;
-using Lorvidex.UpdateTransportSpike;
+using UpdateTransportSpike;
 using Lorvidex.UpdateVerifierSpike;
 
 namespace Lorvidex {

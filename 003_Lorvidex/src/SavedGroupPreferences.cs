@@ -13,6 +13,9 @@ internal sealed class SavedGroupPreferences
     internal const int GroupLimit=20, MemberLimit=20, MaximumJsonBytes=1024*1024;
     private readonly string folder,file,lockFile;
     private readonly JavaScriptSerializer codec=new JavaScriptSerializer{MaxJsonLength=MaximumJsonBytes,RecursionLimit=10};
+    /// <summary>The store before it is set up: it reads as empty and refuses changes.</summary>
+    internal static readonly SavedGroupPreferences Empty=new SavedGroupPreferences();
+    private SavedGroupPreferences(){}
     internal SavedGroupPreferences(string directory)
     {
         if(string.IsNullOrWhiteSpace(directory)||!Path.IsPathRooted(directory)||directory.StartsWith(@"\\")||directory.Contains("://"))throw new IOException("Choose local saved-group storage.");
@@ -26,6 +29,7 @@ internal sealed class SavedGroupPreferences
     }
     private void ValidateLocation()
     {
+        if(folder==null)throw new IOException("Saved groups are not available.");
         if(new DriveInfo(Path.GetPathRoot(folder)).DriveType==DriveType.Network)throw new IOException("Saved groups need local storage.");
         var parents=new List<string>();
         for(string current=folder;!string.IsNullOrEmpty(current);current=Path.GetDirectoryName(current))parents.Add(current);
@@ -87,6 +91,7 @@ internal sealed class SavedGroupPreferences
     }
     internal SavedPdfGroupsSnapshot Read()
     {
+        if(folder==null)return new SavedPdfGroupsSnapshot{Revision=0,Groups=new SavedPdfGroup[0]};
         ValidateLocation();
         if(!File.Exists(file))return new SavedPdfGroupsSnapshot{Revision=0,Groups=new SavedPdfGroup[0]};
         using(var stream=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read|FileShare.Delete))

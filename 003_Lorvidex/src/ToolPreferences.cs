@@ -16,6 +16,10 @@ namespace Lorvidex
     private readonly JavaScriptSerializer serializer =
         new JavaScriptSerializer { MaxJsonLength = 16 * 1024, RecursionLimit = 8 };
 
+    /// <summary>The store before it is set up: it reads as empty and refuses changes.</summary>
+    internal static readonly ToolPreferences Empty = new ToolPreferences();
+    private ToolPreferences() { }
+
     internal ToolPreferences(string directory)
     {
       if (string.IsNullOrWhiteSpace(directory) ||
@@ -30,6 +34,7 @@ namespace Lorvidex
 
     private void ValidateLocation()
     {
+      if (folder == null) throw new IOException("Favorite tools are not available.");
       if (new DriveInfo(Path.GetPathRoot(folder)).DriveType == DriveType.Network)
         throw new IOException("Preferences must stay on a local drive.");
       var ordered = new List<string>();
@@ -64,6 +69,7 @@ namespace Lorvidex
 
     internal string[] Read()
     {
+      if (folder == null) return new string[0];
       ValidateLocation();
       if (!File.Exists(file)) return new string[0];
       var data = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);

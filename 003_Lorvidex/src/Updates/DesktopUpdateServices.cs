@@ -229,7 +229,7 @@ namespace Lorvidex.Updates
 
         public Task<Lorvidex.UpdatePrototype.IAuthenticatedUpdateLease> VerifyAsync(Lorvidex.UpdatePrototype.DownloadedUpdate download, Lorvidex.UpdatePrototype.InstallationIdentity installation, CancellationToken token)
         {
-            return Work(token, delegate(CancellationToken cancellation)
+            return Work<Lorvidex.UpdatePrototype.IAuthenticatedUpdateLease>(token, delegate(CancellationToken cancellation)
             {
                 lock (sync)
                 {

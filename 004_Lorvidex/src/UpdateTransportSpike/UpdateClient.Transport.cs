@@ -90,6 +90,34 @@ namespace UpdateTransportSpike
             return req;
         }
 
+        public UpdateResponse Open(UpdateRequest request, CancellationToken cancellation)
+        {
+            Interlocked.Increment(ref OpenCallCount);
+            RequestState state = new RequestState { request = CreateRequestForInspection(request) };
+            state.registration = cancellation.Register(state.Abort);
+            try
+            {
+                cancellation.ThrowIfCancellationRequested();
+                try { state.response = (HttpWebResponse)state.request.GetResponse(); }
+                catch (WebException error)
+                {
+                    // A status other than success still arrives as a response; the client refuses it.
+                    state.response = error.Response as HttpWebResponse;
+                    cancellation.ThrowIfCancellationRequested();
+                    if (state.response == null) throw;
+                }
+                HttpWebResponse response = state.response;
+                return new UpdateResponse((int)response.StatusCode, response.ResponseUri, response.ContentLength,
+                    response.ContentEncoding, response.ContentType, response.GetResponseStream(),
+                    delegate { ReleaseResponse(state.CloseResponse, state.registration.Dispose); });
+            }
+            catch
+            {
+                ReleaseResponse(state.CloseResponse, state.registration.Dispose);
+                throw;
+            }
+        }
+
         private sealed class RequestState
         {
             public HttpWebRequest request;

@@ -202,7 +202,7 @@ namespace Lorvidex.UpdatePrototype
             lock (sync)
             {
                 if (!Current(op)) return InactiveResult(op);
-                phase = lease != null ? UpdatePhase.Ready : UpdatePhase.Downloaded; retry = action; notice = text;
+                phase = RestingPhase(); retry = action; notice = text;
                 return OperationResult.Failed;
             }
         }
