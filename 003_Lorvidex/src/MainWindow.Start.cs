@@ -52,6 +52,7 @@ namespace Lorvidex {
             var favorites = new StackPanel();
             favorites.Children.Add(Text("Favorite tools", 13, Ink, true));
             favorites.Children.Add(favoriteStrip);
+            favorites.Children.Add(PinControl());
             favorites.Children.Add(favoritesNotice);
             favoriteHost.Child = favorites;
             favoriteHost.Padding = new Thickness(16, 8, 16, 8);
@@ -60,10 +61,24 @@ namespace Lorvidex {
             updateCardDetail = Text("", 13, Muted, false);
             updateBusyBar = new ProgressBar { Height = 4, IsIndeterminate = true, Visibility = Visibility.Collapsed };
             updatePreferenceNotice = Text("", 12, Muted, false);
+            updatePrimary = new Button { Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 6, 8, 6) };
+            updatePrimary.Click += async delegate { await UpdatePrimaryAsync(); };
+            updateSecondary = new Button { Content = "Cancel", Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 6, 8, 6) };
+            updateSecondary.Click += delegate { if (updateAdapter != null) updateAdapter.Cancel(updateCoordinator); PaintUpdateCard(); };
+            updateChecks = new CheckBox { Content = "Check for updates automatically" };
+            updateChecks.Click += delegate { ChangeUpdatePreference("checks", updateChecks.IsChecked == true); };
+            updateDownloads = new CheckBox { Content = "Download updates automatically" };
+            updateDownloads.Click += delegate { ChangeUpdatePreference("downloads", updateDownloads.IsChecked == true); };
+            var actions = new StackPanel { Orientation = Orientation.Horizontal };
+            actions.Children.Add(updatePrimary);
+            actions.Children.Add(updateSecondary);
             var card = new StackPanel();
             card.Children.Add(updateCardTitle);
             card.Children.Add(updateCardDetail);
             card.Children.Add(updateBusyBar);
+            card.Children.Add(actions);
+            card.Children.Add(updateChecks);
+            card.Children.Add(updateDownloads);
             card.Children.Add(updatePreferenceNotice);
             updateCard = new Border { Child = card, Padding = new Thickness(12), BorderBrush = Blue, BorderThickness = new Thickness(1) };
             updatePreviousTitle = Text("", 14, Ink, true);
@@ -71,6 +86,7 @@ namespace Lorvidex {
             var previous = new StackPanel();
             previous.Children.Add(updatePreviousTitle);
             previous.Children.Add(updatePreviousDetail);
+            previous.Children.Add(Command("Dismiss", delegate { updatePreviousDismissed = true; PaintUpdateCard(); }));
             updatePreviousCard = new Border { Child = previous, Padding = new Thickness(12), Margin = new Thickness(0, 8, 0, 0),
                 BorderBrush = Muted, BorderThickness = new Thickness(1), Visibility = Visibility.Collapsed };
             updateProgressLabel = Text("", 13, Ink, false);
@@ -96,8 +112,10 @@ namespace Lorvidex {
             groups.Children.Add(groupsFeedback);
             savedGroupsHost.Children.Add(groups);
             residentialActivityText = Text("", 13, Muted, false);
+            residentialStatusButton = Command("Refresh status", delegate { RefreshResidentialNetwork(); });
             var sharing = new StackPanel();
             sharing.Children.Add(residentialActivityText);
+            sharing.Children.Add(residentialActions);
             residentialHost.Children.Add(sharing);
 
             homeContent = new StackPanel { Margin = new Thickness(16) };
@@ -130,29 +148,6 @@ namespace Lorvidex {
             PaintFavorites();
             PaintReadingPlaces();
             PaintSavedGroups();
-        }
-
-        private void PaintFavorites() {
-            favoriteStrip.Children.Clear();
-            foreach (var tool in favoriteTools) favoriteStrip.Children.Add(Text(tool, 13, Ink, false));
-            favoritesNotice.Text = favoritesError ?? (favoriteTools.Length == 0 ? "No favorite tools are pinned." : "");
-        }
-
-        private void PaintReadingPlaces() {
-            homePlaces.Children.Clear();
-            foreach (var place in readingPlaces)
-                homePlaces.Children.Add(Text(place.Path + " (page " + (place.Page + 1) + ")", 13, Ink, false));
-            if (readingPlacesError != null || readingPlaces.Length == 0)
-                homePlaces.Children.Add(Text(readingPlacesError ?? "No reading places are kept.", 12, Muted, false));
-        }
-
-        private void PaintSavedGroups() {
-            savedGroupsBody.Children.Clear();
-            if (savedGroups != null)
-                foreach (var group in savedGroups.Groups)
-                    savedGroupsBody.Children.Add(Text(group.Name + " (" + group.Members.Length + " PDFs)", 13, Ink, false));
-            groupsFeedback.Text = groupsReadError ?? groupsNotice ??
-                (savedGroups == null || savedGroups.Groups.Length == 0 ? "No PDF groups are saved." : "");
         }
 
         private void StartUpdates() {
@@ -216,12 +211,20 @@ namespace Lorvidex {
                     updateCardTitle.Text = "Updates are not available";
                     updateCardDetail.Text = updateUnavailable ?? "";
                     updateBusyBar.Visibility = Visibility.Collapsed;
+                    updatePrimary.Visibility = updateSecondary.Visibility = Visibility.Collapsed;
                 } else {
                     CoordinatorSnapshot snapshot = updateCoordinator.Snapshot;
                     updateCardTitle.Text = snapshot.Version == null ? "Updates" : "Lorvidex " + snapshot.Version;
                     updateCardDetail.Text = snapshot.Notice;
                     updateBusyBar.Visibility = snapshot.Busy ? Visibility.Visible : Visibility.Collapsed;
+                    updatePrimary.Content = snapshot.CanInstall ? "Update now" : snapshot.CanVerify ? "Verify" :
+                        snapshot.CanDownload ? "Download" : "Check now";
+                    updatePrimary.Visibility = snapshot.Busy ? Visibility.Collapsed : Visibility.Visible;
+                    updateSecondary.Visibility = snapshot.Busy ? Visibility.Visible : Visibility.Collapsed;
                 }
+                updateChecks.IsChecked = updateSettings.AutomaticChecks;
+                updateDownloads.IsChecked = updateSettings.AutomaticDownloads;
+                updateChecks.IsEnabled = updateDownloads.IsEnabled = updatePreferences != null && !updatePreferenceBusy;
                 bool previous = updatePreviousOutcome != null && !updatePreviousDismissed;
                 updatePreviousCard.Visibility = previous ? Visibility.Visible : Visibility.Collapsed;
                 if (previous) { updatePreviousTitle.Text = updatePreviousOutcome.Title; updatePreviousDetail.Text = updatePreviousOutcome.Detail; }
@@ -337,19 +340,6 @@ namespace Lorvidex {
                     : "The update was stopped. Your documents stayed open.", false);
                 PaintUpdateCard();
             }).Task;
-        }
-
-        private void StartResidentialNetwork() {
-            residentialRelease = ResidentialNetworkRelease.Current();
-            residentialSnapshot = new ResidentialNetworkPreferences(preferencesDirectory).Read();
-            residentialActivity = ResidentialNetworkStatus.Read(preferencesDirectory, appDir, residentialSnapshot, DateTimeOffset.UtcNow);
-            PaintResidentialNetwork();
-        }
-
-        private void PaintResidentialNetwork() {
-            residentialActivityText.Text = "Saved choice: " + residentialSnapshot.Permission +
-                (string.IsNullOrEmpty(residentialSnapshot.Notice) ? "" : ". " + residentialSnapshot.Notice) +
-                "\n" + residentialActivity.Message + (residentialNotice == null ? "" : "\n" + residentialNotice);
         }
     }
 }
