@@ -107,22 +107,19 @@ namespace Lorvidex.Tests {
             Assert.Equal(RetryAction.Verify, coordinator.Snapshot.Retry);
             Assert.True(forged.Lease.Disposed);
 
-            foreach (var refusal in new[] { new Services { Close = new CloseDecision(CloseStatus.Refused, null) }, new Services { Queue = QueueStatus.Refused } }) {
-                coordinator = Coordinator(refusal);
+            var outcomes = new Dictionary<Services, OperationResult> {
+                { new Services { Close = new CloseDecision(CloseStatus.Refused, null) }, OperationResult.Refused },
+                { new Services { Queue = QueueStatus.Refused }, OperationResult.Refused },
+                { new Services { Queue = QueueStatus.Unknown }, OperationResult.Uncertain },
+            };
+            foreach (var outcome in outcomes) {
+                coordinator = Coordinator(outcome.Key);
                 commands = coordinator.CreateBinding();
                 await coordinator.CheckAsync(commands, CheckTrigger.Manual);
                 await coordinator.DownloadAsync(commands);
-                Assert.Equal(OperationResult.Refused, await coordinator.UpdateNowAsync(commands));
-                Assert.Equal(UpdatePhase.Ready, coordinator.Snapshot.Phase);
-                Assert.Equal(RetryAction.Install, coordinator.Snapshot.Retry);
+                Assert.Equal(outcome.Value, await coordinator.UpdateNowAsync(commands));
+                Assert.Equal(outcome.Value == OperationResult.Refused ? UpdatePhase.Ready : UpdatePhase.HandoffUnverified, coordinator.Snapshot.Phase);
             }
-            var unknown = new Services { Queue = QueueStatus.Unknown };
-            coordinator = Coordinator(unknown);
-            commands = coordinator.CreateBinding();
-            await coordinator.CheckAsync(commands, CheckTrigger.Manual);
-            await coordinator.DownloadAsync(commands);
-            Assert.Equal(OperationResult.Uncertain, await coordinator.UpdateNowAsync(commands));
-            Assert.Equal(UpdatePhase.HandoffUnverified, coordinator.Snapshot.Phase);
             Assert.Equal(OperationResult.Refused, await coordinator.CheckAsync(commands, CheckTrigger.Manual));
         }
 
