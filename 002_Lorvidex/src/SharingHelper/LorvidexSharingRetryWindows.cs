@@ -21,6 +21,7 @@ return task!=null&&SharingRetryPolicy.ExactTask(Text(Get(task,"Xml")),paths,argu
 internal object CreateTask(string xml,string sid){
 return Call(folder,"RegisterTask","Lorvidex Connection Sharing",xml,2,sid,null,3,null);
 }
+internal void DeleteTask(){Call(folder,"DeleteTask","Lorvidex Connection Sharing",0);}
 internal void RequestStart(object task){
 object running=Call(task,"Run",new object[1]);
 if(running==null)throw new InvalidOperationException("Windows returned no start-request acknowledgement.");
