@@ -33,7 +33,7 @@ namespace Lorvidex {
             OpenPreferences();
             StartUpdates();
             StartResidentialNetwork();
-            Closed += delegate { StopUpdates(); };
+            Closed += delegate { Shutdown(); };
         }
 
         private static StackPanel Section(string heading, params UIElement[] children) {
@@ -231,7 +231,7 @@ namespace Lorvidex {
             } finally { updatePainting = false; }
         }
 
-        private void StopUpdates() {
+        private void Shutdown() {
             updateCheckTimer.Stop();
             updateStatusTimer.Stop();
             residentialTimer.Stop();
