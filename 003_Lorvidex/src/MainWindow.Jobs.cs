@@ -78,13 +78,11 @@ namespace Lorvidex {
         }
 
         private void ChangeSavedGroups(Func<int, SavedPdfGroupsSnapshot> change) {
-            groupsWorking = true;
             try { savedGroups = change(savedGroups == null ? 0 : savedGroups.Revision); groupsNotice = null; groupsReadError = null; }
             catch (Exception error) {
                 groupsNotice = error.Message;
                 try { savedGroups = savedGroupPreferences.Read(); } catch (Exception reread) { groupsReadError = reread.Message; }
             }
-            groupsWorking = false;
             PaintSavedGroups();
         }
 
@@ -123,14 +121,12 @@ namespace Lorvidex {
         }
 
         private void ChangeUpdatePreference(string preference, bool enabled) {
-            updatePreferenceBusy = true;
             try {
                 updateSettings = updatePreferences.Change(preference, enabled);
                 updatePreferenceError = null;
                 if (updateAdapter != null) updateAdapter.Configure(updateCoordinator, updateSettings);
                 FollowUpdateSettings();
             } catch (Exception error) { updatePreferenceError = error.Message; }
-            updatePreferenceBusy = false;
             PaintUpdateCard();
         }
 

@@ -175,7 +175,6 @@ namespace Lorvidex {
                 updateCoordinator = new UpdateCoordinator(updateAdapter, installed,
                     configuration.Trust(installed).PublisherSpkiSha256, configuration.Enabled, updateSettings);
                 updateCommands = updateCoordinator.CreateBinding();
-                updateConfigured = configuration.Enabled;
                 updatePreviousOutcome = UpdateAttemptHistory.Inspect(HelperBuildConfiguration.PrivateRoot("UpdateReceipts"),
                     HelperBuildConfiguration.PrivateRoot("UpdateJobs"), stages, installed);
             } catch (Exception error) {
@@ -224,7 +223,7 @@ namespace Lorvidex {
                 }
                 updateChecks.IsChecked = updateSettings.AutomaticChecks;
                 updateDownloads.IsChecked = updateSettings.AutomaticDownloads;
-                updateChecks.IsEnabled = updateDownloads.IsEnabled = updatePreferences != null && !updatePreferenceBusy;
+                updateChecks.IsEnabled = updateDownloads.IsEnabled = updatePreferences != null;
                 bool previous = updatePreviousOutcome != null && !updatePreviousDismissed;
                 updatePreviousCard.Visibility = previous ? Visibility.Visible : Visibility.Collapsed;
                 if (previous) { updatePreviousTitle.Text = updatePreviousOutcome.Title; updatePreviousDetail.Text = updatePreviousOutcome.Detail; }
@@ -287,7 +286,6 @@ namespace Lorvidex {
                     updateClose.ReleaseNonAdmitted();
                     updateProgressNotice.Visibility = Visibility.Collapsed;
                 } else {
-                    updateTransferred = true;
                     ShowUpdateProgress("The update is handed to the update helper.", false);
                 }
                 PaintUpdateCard();
@@ -316,8 +314,6 @@ namespace Lorvidex {
         internal Task<bool> CloseForAcknowledgedUpdateAsync(string jobId, string approval) {
             return Dispatcher.InvokeAsync(delegate {
                 if (!updateClose.AuthorizeHandoffClose(jobId, approval)) return false;
-                updateWindowClosed = true;
-                closingApproved = true;
                 Close();
                 return true;
             }).Task;
