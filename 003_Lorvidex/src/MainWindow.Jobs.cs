@@ -27,7 +27,7 @@ namespace Lorvidex {
         // The commands this window offers, by the name a favorite pins.
         private Dictionary<string, Action> WindowCommands() {
             return new Dictionary<string, Action> {
-                { "Check for updates", async () => await UpdatePrimaryAsync() },
+                { "Check for updates", async () => await RunUpdateAsync(() => updateCoordinator.CheckAsync(updateCommands, CheckTrigger.Manual)) },
                 { "Reading places", () => homePlaces.BringIntoView() },
                 { "Saved PDF groups", () => savedGroupsHost.BringIntoView() },
                 { "Connection sharing", () => residentialHost.BringIntoView() },
@@ -147,8 +147,16 @@ namespace Lorvidex {
             residentialActions.Children.Clear();
             residentialActions.Children.Add(residentialStatusButton);
             // The sharing offer itself stays hidden while residentialRelease is not available.
+            var snapshot = residentialSnapshot;
+            if (residentialRelease.Available && snapshot.Permission == "off") {
+                residentialActivityText.Text += "\n" + residentialRelease.Notice;
+                residentialActions.Children.Add(Command("Enable", delegate {
+                    new ResidentialNetworkPreferences(preferencesDirectory).TryEnable(snapshot.Revision, residentialRelease.ConsentVersion,
+                        DateTimeOffset.UtcNow, out residentialNotice);
+                    RefreshResidentialNetwork(); }));
+            }
             if (residentialSnapshot.Permission != "off")
-                residentialActions.Children.Add(Command("Turn sharing off", delegate {
+                residentialActions.Children.Add(Command("Disable", delegate {
                     new ResidentialNetworkPreferences(preferencesDirectory).TryDisable(out residentialNotice); RefreshResidentialNetwork(); }));
             else if (!residentialSnapshot.InvitationDismissed)
                 residentialActions.Children.Add(Command("Dismiss invitation", delegate {

@@ -64,7 +64,10 @@ namespace Lorvidex {
             updatePrimary = new Button { Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 6, 8, 6) };
             updatePrimary.Click += async delegate { await UpdatePrimaryAsync(); };
             updateSecondary = new Button { Content = "Cancel", Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 6, 8, 6) };
-            updateSecondary.Click += delegate { if (updateAdapter != null) updateAdapter.Cancel(updateCoordinator); PaintUpdateCard(); };
+            updateSecondary.Click += delegate {
+                if ((string)updateSecondary.Content == "Discard") updateCoordinator.DiscardCandidate(updateCommands);
+                else if (updateAdapter != null) updateAdapter.Cancel(updateCoordinator);
+                PaintUpdateCard(); };
             updateChecks = new CheckBox { Content = "Check for updates automatically" };
             updateChecks.Click += delegate { ChangeUpdatePreference("checks", updateChecks.IsChecked == true); };
             updateDownloads = new CheckBox { Content = "Download updates automatically" };
@@ -158,9 +161,11 @@ namespace Lorvidex {
                 updatePreferenceError = error.Message;
                 updateSettings = new UpdateSettings(false, false);
             }
+            InstallationIdentity installed = null;
             try {
                 string stages = HelperBuildConfiguration.PrivateRoot("Updates");
                 updateInstallation = UpdateInstallationBinding.OpenCurrent(HelperBuildConfiguration.Version);
+                installed = updateInstallation.Capture();
                 var configuration = UpdateReleaseChannel.Configuration();
                 updateBackend = new DesktopUpdateServices(configuration, updateInstallation, stages);
                 updateHandoffOperation = ParentHandoffOperation.Configured(this, updateInstallation);
@@ -171,14 +176,17 @@ namespace Lorvidex {
                 var backend = updateBackend;
                 updateAdapter = new UpdateHostPrototype.MainWindowUpdateServices(this, backend,
                     handoff => backend.TransferToQueue(handoff, updateHandoffSink));
-                InstallationIdentity installed = updateInstallation.Capture();
                 updateCoordinator = new UpdateCoordinator(updateAdapter, installed,
                     configuration.Trust(installed).PublisherSpkiSha256, configuration.Enabled, updateSettings);
                 updateCommands = updateCoordinator.CreateBinding();
-                updatePreviousOutcome = UpdateAttemptHistory.Inspect(HelperBuildConfiguration.PrivateRoot("UpdateReceipts"),
-                    HelperBuildConfiguration.PrivateRoot("UpdateJobs"), stages, installed);
             } catch (Exception error) {
                 updateUnavailable = error.Message;
+            }
+            try {
+                updatePreviousOutcome = UpdateAttemptHistory.Inspect(HelperBuildConfiguration.PrivateRoot("UpdateReceipts"),
+                    HelperBuildConfiguration.PrivateRoot("UpdateJobs"), HelperBuildConfiguration.PrivateRoot("Updates"), installed);
+            } catch (Exception) {
+                updatePreviousOutcome = UpdateOutcomeNotice.Unavailable();
             }
             updateCheckTimer.Interval = TimeSpan.FromHours(6);
             updateCheckTimer.Tick += async delegate { await RunUpdateAsync(() => updateCoordinator.CheckAsync(null, CheckTrigger.Background)); };
@@ -196,7 +204,7 @@ namespace Lorvidex {
 
         private async Task RunUpdateAsync(Func<Task<OperationResult>> operation) {
             if (updateCoordinator == null) return;
-            try { await operation(); }
+            try { updateUnavailable = null; await operation(); }
             catch (Exception error) { updateUnavailable = error.Message; }
             PaintUpdateCard();
         }
@@ -214,12 +222,13 @@ namespace Lorvidex {
                 } else {
                     CoordinatorSnapshot snapshot = updateCoordinator.Snapshot;
                     updateCardTitle.Text = snapshot.Version == null ? "Updates" : "Lorvidex " + snapshot.Version;
-                    updateCardDetail.Text = snapshot.Notice;
+                    updateCardDetail.Text = snapshot.Notice + (updateUnavailable == null ? "" : "\n" + updateUnavailable);
                     updateBusyBar.Visibility = snapshot.Busy ? Visibility.Visible : Visibility.Collapsed;
                     updatePrimary.Content = snapshot.CanInstall ? "Update now" : snapshot.CanVerify ? "Verify" :
                         snapshot.CanDownload ? "Download" : "Check now";
                     updatePrimary.Visibility = snapshot.Busy ? Visibility.Collapsed : Visibility.Visible;
-                    updateSecondary.Visibility = snapshot.Busy ? Visibility.Visible : Visibility.Collapsed;
+                    updateSecondary.Content = snapshot.Busy ? "Cancel" : "Discard";
+                    updateSecondary.Visibility = snapshot.Busy || snapshot.CanDiscard ? Visibility.Visible : Visibility.Collapsed;
                 }
                 updateChecks.IsChecked = updateSettings.AutomaticChecks;
                 updateDownloads.IsChecked = updateSettings.AutomaticDownloads;

@@ -86,6 +86,7 @@ namespace Lorvidex.SharingHelper {
     internal static Result Disable(SharingHelperPaths paths, WindowsIdentity caller) {
       string sid = caller.User.Value;
       List<string> remaining = new List<string>();
+      bool foreign = false;
       using (SharingRetryWindows windows = new SharingRetryWindows()) {
         object task = windows.FindTask();
         try {
@@ -96,10 +97,15 @@ namespace Lorvidex.SharingHelper {
               SharingRetryWindows.Release(after);
               remaining.Add("this account's sharing task");
             }
+          } else {
+            foreign = task != null;
           }
         } finally {
           SharingRetryWindows.Release(task);
         }
+      }
+      if (foreign) {
+        return new Result(true, "Connection sharing is off for this account. Another account's sharing was left unchanged.");
       }
       try {
         if (File.Exists(paths.EnableFlag)) {
