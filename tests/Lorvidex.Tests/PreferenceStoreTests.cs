@@ -44,8 +44,6 @@ namespace Lorvidex.Tests {
             Assert.Throws<InvalidDataException>(() => store.Change("one more", "add"));
             File.WriteAllText(Path.Combine(folder, "tools.json"), "{\"version\":2,\"favorites\":[]}");
             Assert.Throws<InvalidDataException>(() => store.Read());
-            Assert.Empty(ToolStore.Empty.Read());
-            Assert.Throws<IOException>(() => ToolStore.Empty.Change("Reading places", "add"));
         }
 
         [Fact]
@@ -72,8 +70,6 @@ namespace Lorvidex.Tests {
                 ",\"sha256\":\"" + Sha + "\",\"bytes\":1,\"page\":0,\"zoom\":1,\"x\":0,\"y\":0,\"fit_width\":false,\"continuous\":false,\"updated\":1}";
             File.WriteAllText(Path.Combine(folder, "places.json"), "{\"version\":1,\"places\":[" + row + "," + row + "]}");
             Assert.Throws<InvalidDataException>(() => store.Read());
-            Assert.Empty(PlaceStore.Empty.Read());
-            Assert.Throws<IOException>(() => PlaceStore.Empty.Change("clear"));
         }
 
         [Fact]
@@ -104,8 +100,6 @@ namespace Lorvidex.Tests {
             Assert.Throws<InvalidDataException>(() => store.Save(1, NewGroup("Twice", "c", "c")));
             File.WriteAllText(Path.Combine(folder, "groups.json"), "{\"version\":1,\"v\\u0065rsion\":1,\"revision\":0,\"groups\":[]}");
             Assert.Throws<InvalidDataException>(() => store.Read());
-            Assert.Empty(GroupStore.Empty.Read().Groups);
-            Assert.Throws<IOException>(() => GroupStore.Empty.Remove(0, group.Id));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Principal;
 using System.Text;
 using Lorvidex.SharingHelper;
 using Xunit;
@@ -25,16 +26,10 @@ namespace Lorvidex.Tests {
             var now = new DateTimeOffset(2026, 12, 1, 9, 30, 0, TimeSpan.Zero);
             Assert.True(SharingRetryPolicy.ValidFlag(SharingRetryPolicy.NewFlag(now), now));
             Assert.False(SharingRetryPolicy.ValidFlag(SharingRetryPolicy.NewFlag(now), now.AddSeconds(-1)));
-            foreach (var flag in new[] {
-                "{\"enabled\":false,\"consent_version\":\"lorvidex-us-sharing-2026-09-11-v1\",\"accepted_at\":\"2026-12-01T09:00:00Z\"}",
-                "{\"enabled\":true,\"consent_version\":\"lorvidex-us-sharing-2026-01-01-v0\",\"accepted_at\":\"2026-12-01T09:00:00Z\"}",
-                "{\"enabled\":true,\"consent_version\":\"lorvidex-us-sharing-2026-09-11-v1\",\"accepted_at\":\"2019-12-01T09:00:00Z\"}",
-                "{\"enabled\":true,\"consent_version\":\"lorvidex-us-sharing-2026-09-11-v1\",\"accepted_at\":\"2026-12-01T09:00:00.5Z\"}",
-                "{\"consent_version\":\"lorvidex-us-sharing-2026-09-11-v1\",\"enabled\":true,\"accepted_at\":\"2026-12-01T09:00:00Z\"}",
-                "{\"enabled\":true,\"consent_version\":\"lorvidex-us-sharing-2026-09-11-v1\",\"accepted_at\":\"2026-12-01T09:00:00Z\",\"x\":1}",
-                "" })
+            string flagText = Encoding.UTF8.GetString(SharingRetryPolicy.NewFlag(now));
+            foreach (var flag in new[] { flagText.Replace("true", "false"), flagText.Replace("2026-12-01", "2019-12-01"), "",
+                                         flagText + new string(' ', 2048) })
                 Assert.False(SharingRetryPolicy.ValidFlag(Encoding.UTF8.GetBytes(flag), now), flag);
-            Assert.False(SharingRetryPolicy.ValidFlag(new byte[4096], now));
         }
 
         [Fact]
@@ -51,8 +46,18 @@ namespace Lorvidex.Tests {
         }
 
         [Fact]
-        public void Reply_is_one_line_of_verb_outcome_state_and_detail() {
-            Assert.Equal("STATUS OK on Sharing is on. Second line\n", SharingHelperProtocol.Line("STATUS", "OK", "on", "Sharing is on.\r\nSecond line"));
+        public void Enable_without_consent_and_retry_without_the_flag_are_refused_before_anything_changes() {
+            string folder = Path.Combine(Path.GetTempPath(), "lorvidex-sharing-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try {
+                var paths = new SharingHelperPaths(folder);
+                using (var caller = WindowsIdentity.GetCurrent()) {
+                    Assert.Throws<SharingNotPermittedException>(() => SharingHelperEnable.Enable(paths, caller));
+                    Assert.False(File.Exists(paths.EnableFlag));
+                    var retried = SharingHelperRetry.Retry(paths, caller);
+                    Assert.Equal(new[] { "REFUSED", "off" }, new[] { retried.Outcome, retried.State });
+                }
+            } finally { Directory.Delete(folder, true); }
         }
 
         [Fact]

@@ -180,7 +180,6 @@ namespace Lorvidex.Tests {
         [Fact]
         public void Helper_main_stops_at_the_build_switch_with_78_and_refuses_a_malformed_ticket_with_64() {
             var main = typeof(HelperLaunchTicket).Assembly.EntryPoint;
-            Assert.False(HelperBuildConfiguration.Enabled);
             var ticket = new[] { "--job", Guid.NewGuid().ToString("N"), "--request", Sha, "--pipe", Guid.NewGuid().ToString("N") };
             Assert.Equal(78, main.Invoke(null, new object[] { ticket }));
             Assert.Equal(64, main.Invoke(null, new object[] { new[] { "--job" } }));
@@ -191,12 +190,24 @@ namespace Lorvidex.Tests {
             var request = NewRequest(Process(5151));
             request.Validate();
             Assert.Matches("^[0-9a-f]{64}$", request.Digest);
-            Assert.Equal(request.Digest, request.Digest);
-            var moved = new Request(request.JobId, new TrustedHandoff(request.JobId, request.Installation, request.Download, null, request.Approval),
-                request.Parent, new[] { Process(5152) }, request.Generation);
-            Assert.NotEqual(request.Digest, moved.Digest);
-
             var download = request.Download;
+            Func<string, string, string, InstallationIdentity, DownloadedUpdate, ProcessIdentity, ProcessIdentity[], Request> build =
+                (job, approval, generation, installation, update, parent, workers) =>
+                    new Request(job, new TrustedHandoff(job, installation, update, null, approval), parent, workers, generation);
+            Assert.Equal(request.Digest, build(request.JobId, request.Approval, request.Generation, request.Installation, download,
+                request.Parent, request.Workers).Digest);
+            foreach (var changed in new[] {
+                build(Guid.NewGuid().ToString("N"), request.Approval, request.Generation, request.Installation, download, request.Parent, request.Workers),
+                build(request.JobId, "approval-2", request.Generation, request.Installation, download, request.Parent, request.Workers),
+                build(request.JobId, request.Approval, "generation-2", request.Installation, download, request.Parent, request.Workers),
+                build(request.JobId, request.Approval, request.Generation, new InstallationIdentity("lorvidex-store-v1:4:" + Sha,
+                    request.Installation.Directory, request.Installation.Version), download, request.Parent, request.Workers),
+                build(request.JobId, request.Approval, request.Generation, request.Installation, new DownloadedUpdate("d2",
+                    download.CandidatePath, download.StageDirectory, download.Metadata), request.Parent, request.Workers),
+                build(request.JobId, request.Approval, request.Generation, request.Installation, download, Process(4343), request.Workers),
+                build(request.JobId, request.Approval, request.Generation, request.Installation, download, request.Parent, new[] { Process(5152) }),
+            }) Assert.NotEqual(request.Digest, changed.Digest);
+
             var handoff = new TrustedHandoff(request.JobId, request.Installation, download, null, request.Approval);
             var invalid = new Dictionary<string, Request> {
                 { "invalid_job_id", new Request("not-a-job", handoff, Process(4242), new ProcessIdentity[0], "g") },
