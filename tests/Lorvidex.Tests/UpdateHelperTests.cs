@@ -191,21 +191,18 @@ namespace Lorvidex.Tests {
             request.Validate();
             Assert.Matches("^[0-9a-f]{64}$", request.Digest);
             var download = request.Download;
-            Func<string, string, string, InstallationIdentity, DownloadedUpdate, ProcessIdentity, ProcessIdentity[], Request> build =
-                (job, approval, generation, installation, update, parent, workers) =>
-                    new Request(job, new TrustedHandoff(job, installation, update, null, approval), parent, workers, generation);
-            Assert.Equal(request.Digest, build(request.JobId, request.Approval, request.Generation, request.Installation, download,
-                request.Parent, request.Workers).Digest);
+            Request With(string job = null, string approval = null, string generation = null, InstallationIdentity installation = null,
+                    DownloadedUpdate update = null, ProcessIdentity parent = null, ProcessIdentity[] workers = null) {
+                job = job ?? request.JobId;
+                return new Request(job, new TrustedHandoff(job, installation ?? request.Installation, update ?? download, null,
+                    approval ?? request.Approval), parent ?? request.Parent, workers ?? request.Workers, generation ?? request.Generation);
+            }
+            Assert.Equal(request.Digest, With().Digest);
             foreach (var changed in new[] {
-                build(Guid.NewGuid().ToString("N"), request.Approval, request.Generation, request.Installation, download, request.Parent, request.Workers),
-                build(request.JobId, "approval-2", request.Generation, request.Installation, download, request.Parent, request.Workers),
-                build(request.JobId, request.Approval, "generation-2", request.Installation, download, request.Parent, request.Workers),
-                build(request.JobId, request.Approval, request.Generation, new InstallationIdentity("lorvidex-store-v1:4:" + Sha,
-                    request.Installation.Directory, request.Installation.Version), download, request.Parent, request.Workers),
-                build(request.JobId, request.Approval, request.Generation, request.Installation, new DownloadedUpdate("d2",
-                    download.CandidatePath, download.StageDirectory, download.Metadata), request.Parent, request.Workers),
-                build(request.JobId, request.Approval, request.Generation, request.Installation, download, Process(4343), request.Workers),
-                build(request.JobId, request.Approval, request.Generation, request.Installation, download, request.Parent, new[] { Process(5152) }),
+                With(job: Guid.NewGuid().ToString("N")), With(approval: "approval-2"), With(generation: "generation-2"),
+                With(installation: new InstallationIdentity("lorvidex-store-v1:4:" + Sha, request.Installation.Directory, request.Installation.Version)),
+                With(update: new DownloadedUpdate("d2", download.CandidatePath, download.StageDirectory, download.Metadata)),
+                With(parent: Process(4343)), With(workers: new[] { Process(5152) }),
             }) Assert.NotEqual(request.Digest, changed.Digest);
 
             var handoff = new TrustedHandoff(request.JobId, request.Installation, download, null, request.Approval);
