@@ -150,7 +150,7 @@ namespace Lorvidex
                 if (wait != WaitObject) throw NativeError("A CSV worker member exit could not be checked.");
             }
             BasicAccounting accounting = Accounting();
-            return accounting.ActiveProcesses == 0 && (int)accounting.TotalProcesses == members.Count;
+            return accounting.ActiveProcesses == 0;
         }
         BasicAccounting Accounting()
         {

@@ -81,7 +81,7 @@ namespace Lorvidex {
             try { savedGroups = change(savedGroups == null ? 0 : savedGroups.Revision); groupsNotice = null; groupsReadError = null; }
             catch (Exception error) {
                 groupsNotice = error.Message;
-                try { savedGroups = savedGroupPreferences.Read(); } catch (Exception reread) { groupsReadError = reread.Message; }
+                try { savedGroups = savedGroupPreferences.Read(); groupsReadError = null; } catch (Exception reread) { groupsReadError = reread.Message; }
             }
             PaintSavedGroups();
         }

@@ -55,7 +55,8 @@ namespace Lorvidex.Tests {
             var priorReceipt = SetupFunnelLogic.Bytes(Receipt("1.1.7"));
             FunnelContract.ValidatePriorSetupReceipt(priorReceipt);
             Assert.Throws<InvalidDataException>(() => FunnelContract.ParseReceipt(priorReceipt));
-            Assert.Throws<InvalidDataException>(() => FunnelContract.ValidatePriorSetupReceipt(SetupFunnelLogic.Bytes(Receipt("1.1.19"))));
+            FunnelContract.ValidatePriorSetupReceipt(SetupFunnelLogic.Bytes(Receipt("1.1.19")));
+            Assert.Throws<InvalidDataException>(() => FunnelContract.ValidatePriorSetupReceipt(SetupFunnelLogic.Bytes(Receipt("1.1.21"))));
             Assert.Throws<InvalidDataException>(() => FunnelContract.ParseSource(SetupFunnelLogic.Bytes(Receipt())));
         }
 

@@ -50,7 +50,8 @@ namespace Lorvidex {
                     Equals(data["app_version"], "1.1.11") || Equals(data["app_version"], "1.1.12") ||
                     Equals(data["app_version"], "1.1.13") || Equals(data["app_version"], "1.1.14") ||
                     Equals(data["app_version"], "1.1.15") || Equals(data["app_version"], "1.1.16") ||
-                    Equals(data["app_version"], "1.1.17") || Equals(data["app_version"], "1.1.18")))) &&
+                    Equals(data["app_version"], "1.1.17") || Equals(data["app_version"], "1.1.18") ||
+                    Equals(data["app_version"], "1.1.19")))) &&
                 data.ContainsKey("measurement_policy_version") && Equals(data["measurement_policy_version"], Policy));
         }
         internal static Dictionary<string, object> ParseReceipt(byte[] bytes) {
